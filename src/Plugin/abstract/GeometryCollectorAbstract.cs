@@ -19,6 +19,30 @@ namespace Plugin.Exporter
             this.interpolationDistance = (float)drawingBb.Diagonal / GeometryCollector.modelSubDivisionCount;
         }
 
+        internal Geometry GetGeometryFromEntity(Entity entity, Transaction tr, int materialId)
+        {
+            switch (entity)
+            {
+                case Line line:
+                    return GetGeometryFromLine(line, materialId);
+                case Polyline polyline:
+                    return GetGeometryFromCurvePoints(polyline, materialId);
+                case Curve curve:
+                    return GetGeometryFromCurveInterpolated(curve, materialId);
+                case PolyFaceMesh mesh:
+                    return GetGeometryFromMesh(mesh, materialId);
+                default:
+                    try
+                    {
+                        return GetGeometryFromOther(entity, materialId);
+                    }
+                    catch (Autodesk.AutoCAD.DatabaseServices.Exception)
+                    {
+                        return null; // no geometry, e.g. a text
+                    }
+            }
+        }
+
         private MeshFaceterData GetMeshFaceterDataForLOD()
         {
             var meshFaceterData = GetDefaultMeshFaceterData();

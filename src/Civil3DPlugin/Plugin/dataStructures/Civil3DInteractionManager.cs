@@ -373,7 +373,7 @@ namespace Plugin.dataStructures
                             var maxY = entities.Max(e => e.Bounds.Value.MaxPoint.Y);
                             var maxZ = entities.Max(e => e.Bounds.Value.MaxPoint.Z);
                             var box = new BoundingBox(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ));
-                            var section = repoClips.Convert(box);
+                            var section = CivilSectionConverter.Convert(repoClips, box);
                             var newId = btr.AppendEntity(section);
                             tr.AddNewlyCreatedDBObject(section, true);
                             currentSectionId = newId;

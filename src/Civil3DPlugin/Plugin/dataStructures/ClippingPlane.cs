@@ -9,7 +9,7 @@ namespace Plugin.dataStructures
         public enum Source
         {
             Generated,
-            ThreeDRepo
+            DalreDex
         }
 
         Source src;
