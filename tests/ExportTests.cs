@@ -52,6 +52,7 @@ namespace Plugin.Tests
             Assert.Equal(new List<double> { 0, 0, 0, 40, 0, 0 }, line.vertices);
             Assert.Equal(new List<float> { 200 / 255f, 40 / 255f, 40 / 255f, 1 }, scene.materials[line.materialId].diffuse);
             Assert.Equal("40", roads[0].metadata["Length"]);
+            Assert.Equal(4 * 3, scene.geometries[roads[1].geometry].vertices.Count);
             Assert.Equal(new[] { "lines", "triangles", "triangles" }, Children(scene, "Structures").Take(3).Select(n => scene.geometries[n.geometry].type));
             var lamps = scene.nodes.Where(n => n.matrix != null && n.parent != -1).ToArray();
             Assert.Equal(new double[] { 5, 5, 35, 35 }, lamps.Select(n => n.matrix[3]));

@@ -76,7 +76,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<Point3d> vertices;
         public Polyline(IEnumerable<Point3d> vertices) { this.vertices = vertices.ToList(); }
 
-        public int NumberOfVertices => vertices.Count;
         public override double EndParam => vertices.Count - 1;
 
         public override Point3d GetPointAtParameter(double param)

@@ -52,7 +52,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Vector3d(xyz[0], xyz[1], xyz[2]);
         }
 
-        public static Vector3d operator *(double factor, Vector3d v) => v.MultiplyBy(factor);
         public override string ToString() => new Point3d(X, Y, Z).ToString();
     }
 

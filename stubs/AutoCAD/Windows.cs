@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.Windows
 
     public class Window
     {
-        public System.Windows.Size DeviceIndependentSize { get; set; } = new System.Windows.Size(1280, 720);
+        public System.Windows.Size DeviceIndependentSize { get; } = new System.Windows.Size(1280, 720);
     }
 
     public class ConfigurationSection
