@@ -45,8 +45,11 @@ namespace Plugin.Tests
             Assert.Equal(new List<double> { 5000, 100000, -5000 }, saved.position);
             Assert.Equal(new List<double> { 0, -1, 0 }, saved.view_dir);
             Assert.Equal(6, saved.clippingPlanes.Count);
+            Assert.Equal(-1000, saved.clippingPlanes.Single(c => c.normal[0] == 1).distance);
+            Assert.Equal(40000, saved.orthographicSize);
 
-            palettesManager.MoveViewpoint(new View { camera = new Camera { type = "orthographic", position = saved.position, forward = saved.view_dir, up = saved.up, size = 40 }, clippingPlanes = saved.clippingPlanes }, Units.MILLIMETRES);
+            palettesManager.MoveViewpoint(new View { camera = new Camera { type = "orthographic", position = saved.position, forward = saved.view_dir, up = saved.up, size = saved.orthographicSize }, clippingPlanes = saved.clippingPlanes }, Units.MILLIMETRES);
+            Assert.Equal(40, document.Editor.GetCurrentView().FieldWidth);
             var moved = Host.ModelSpace<Section>(document).Single(s => s != original);
             Assert.True(moved.IsLiveSectionEnabled);
             AssertBounds(moved, new Point3d(1, 2, 1), new Point3d(6, 9, 7));
@@ -85,7 +88,7 @@ namespace Plugin.Tests
             var view = new View
             {
                 camera = new Camera { type = "perspective", position = new List<double> { 1, 2, 3 }, forward = new List<double> { 0, 0, -1 }, up = new List<double> { 0, 1, 0 }, size = 5 },
-                clippingPlanes = new List<Clip> { Clip(1, 0, 0, -2000, -1), Clip(-1, 0, 0, 8000, -1) }
+                clippingPlanes = new List<Clip> { Clip(1, 0, 0, -2, -1), Clip(-1, 0, 0, 8, -1) }
             };
 
             palettesManager.MoveViewpoint(view, Units.METRES);

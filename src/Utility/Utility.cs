@@ -179,6 +179,11 @@ namespace Plugin.Utils
             return point.MultiplyBy(factor);
         }
 
+        internal static double ConvertToUnits(this double length, UnitsValue originalUnits, UnitsValue targetUnits)
+        {
+            return new Point3d(length, 0, 0).ConvertToUnits(originalUnits, targetUnits).X;
+        }
+
         internal static string GetRepoName(this Autodesk.AutoCAD.DatabaseServices.Entity entity)
         {
             return "[" + entity.Handle.ToString() + "]";

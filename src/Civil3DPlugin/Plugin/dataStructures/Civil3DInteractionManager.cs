@@ -74,8 +74,8 @@ namespace Plugin.dataStructures
                     }
                     else
                     {
-                        fieldWidth = repoView.camera.size;
-                        fieldHeight = repoView.camera.size * 2;
+                        fieldWidth = repoView.camera.size.ConvertToUnits(repoUnitsValue, hostUnits);
+                        fieldHeight = fieldWidth * 2;
                         newProjection = Projection.Parallel;
                     }
 
@@ -86,7 +86,12 @@ namespace Plugin.dataStructures
 
                     if (repoView.AreClippingPlanesValid())
                     {
-                        ApplySectionPlane(repoView.clippingPlanes);
+                        ApplySectionPlane(repoView.clippingPlanes.ConvertAll(clip => new Clip
+                        {
+                            normal = clip.normal,
+                            distance = clip.distance.ConvertToUnits(repoUnitsValue, hostUnits),
+                            clipDirection = clip.clipDirection
+                        }));
                     }
                 });
             }
@@ -161,7 +166,7 @@ namespace Plugin.dataStructures
                     view_dir = target.CivilToRepoApiVector(),
                     right = right.CivilToRepoApiVector(),
                     IsPerspective = vp.acadView.IsPerspective,
-                    orthographicSize = vp.acadView.FieldWidth
+                    orthographicSize = vp.acadView.FieldWidth.ConvertToUnits(hostUnits, repoUnitsValue)
                 };
 
                 try
@@ -169,6 +174,7 @@ namespace Plugin.dataStructures
                     var clippingPlanes = GetClippingPlanesFromView();
                     if (clippingPlanes.Count > 0)
                     {
+                        clippingPlanes.ForEach(clip => clip.distance = clip.distance.ConvertToUnits(hostUnits, repoUnitsValue));
                         repoView.clippingPlanes = clippingPlanes;
                     }                    
                 }
