@@ -43,16 +43,16 @@ namespace Plugin.Utils
         {
             foreach (var facePair in faces)
             {
-                var posMrClean = facePair.pos != null && facePair.pos.ClipDir > 0;
-                var negMrClean = facePair.neg != null && facePair.neg.ClipDir > 0;
+                var posFlipped = facePair.pos != null && facePair.pos.ClipDir > 0;
+                var negFlipped = facePair.neg != null && facePair.neg.ClipDir > 0;
 
-                if (posMrClean && negMrClean)
+                if (posFlipped && negFlipped)
                 {
                     throw new Exception("Clip dir on two planes on the same axis are flipped");
                 }
 
-                facePair.pos = negMrClean ? null : facePair.pos;
-                facePair.neg = posMrClean ? null : facePair.neg;
+                facePair.pos = negFlipped ? null : facePair.pos;
+                facePair.neg = posFlipped ? null : facePair.neg;
             }
         }
 
