@@ -138,8 +138,8 @@ namespace Plugin.Exporter
             var indices = new List<uint>();
             vertices.AddRange(line.StartPoint.Point3dToDoubleList());
             vertices.AddRange(line.EndPoint.Point3dToDoubleList());
-            indices.Add((uint)0);
-            indices.Add((uint)1);
+            indices.Add(0);
+            indices.Add(1);
             return Geometry.CreateLineGeometry(vertices, indices, materialId);
         }
 

@@ -195,12 +195,11 @@ namespace Plugin.Utils
             {
                 var pnt0 = pnt0Arr[i];
                 var pnt1 = pnt1Arr[i];
-                var bndry = pnt1Arr[i];
 
                 var heightVec = pnt0 - pnt1;
                 var halfVec = heightVec.MultiplyBy(0.50);
 
-                var bndryPoint = bndry.Add(halfVec);
+                var bndryPoint = pnt1.Add(halfVec);
 
                 boundaryPoints.Add(bndryPoint);
 
@@ -220,11 +219,9 @@ namespace Plugin.Utils
         private static ClippingPlane GenAdjOrthPlane(ClippingPlane plane, ClippingPlane oppParPlane, BoundingBox bbox, Civil_Vector3d upDir)
         {
             var projVec = GetProjVecOnPlane(upDir, plane);
-            var normVec = new Civil_Vector3d();
-            normVec = plane.Normal;
+            var normVec = plane.Normal;
             var vecFromPlanes = normVec.CrossProduct(projVec);
-            var centBetPlanes = new Civil_Vector3d();
-            centBetPlanes = oppParPlane.Center;
+            var centBetPlanes = oppParPlane.Center;
             var sectPntVec = centBetPlanes.Subtract(plane.Center);
             centBetPlanes = plane.Center;
             centBetPlanes = centBetPlanes.Add(sectPntVec.MultiplyBy(0.50));

@@ -107,10 +107,10 @@ namespace Plugin.Utils
         internal static List<double> GetVerticesArray(this Face face, bool? isTri = null)
         {
             var vertices = new List<double>();
-            var v1 = face.GetVertexAt((short)0);
-            var v2 = face.GetVertexAt((short)1);
-            var v3 = face.GetVertexAt((short)2);
-            var v4 = face.GetVertexAt((short)3);
+            var v1 = face.GetVertexAt(0);
+            var v2 = face.GetVertexAt(1);
+            var v3 = face.GetVertexAt(2);
+            var v4 = face.GetVertexAt(3);
 
             if (isTri ?? IsTriangle(face))
             {
@@ -167,7 +167,7 @@ namespace Plugin.Utils
 
         private static float ByteToNormalisedColorVal(this byte b)
         {
-            return (float)b / 255.0f;
+            return b / 255.0f;
         }
 
         #endregion

@@ -438,7 +438,7 @@ namespace Plugin.dataStructures
                     {
                         currentViewStyleId = currentView.VisualStyleId;
                         currentView.VisualStyleId = visualStyles.GetAt("Wireframe");
-                        editor.SetCurrentView((currentView));
+                        editor.SetCurrentView(currentView);
                         param.acadView = graphicsManager.GetCurrent3dAcGsView(viewportNo);
                         interactionCallback(param);
                     }
