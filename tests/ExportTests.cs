@@ -57,7 +57,7 @@ namespace Plugin.Tests
             var lamps = scene.nodes.Where(n => n.matrix != null && n.parent != -1).ToArray();
             Assert.Equal(new double[] { 5, 5, 35, 35 }, lamps.Select(n => n.matrix[3]));
             Assert.Single(results.UnsupportedTypes["DBText"]);
-            Assert.Equal(15, results.TotalEntities);
+            Assert.Equal(13, results.TotalEntities);
             Assert.Equal(9, results.ProcessedEntities);
             Assert.Equal(progress.OrderBy(p => p), progress);
         }

@@ -100,6 +100,9 @@ namespace Plugin.Tests
             Assert.Equal(new Point3d(1000, -3000, 2000), current.Position);
             Assert.Equal(new Vector3d(0, 0, 1), current.UpVector);
             Assert.True(first.IsErased);
+            // The user deletes the live section, then moves to the view again.
+            Host.ModelSpace<Section>(document).Single().Erase(true);
+            palettesManager.MoveViewpoint(view, Units.METRES);
             AssertBounds(Host.ModelSpace<Section>(document).Single(), new Point3d(2000, 0, 0), new Point3d(8000, 20000, 30000));
         }
 

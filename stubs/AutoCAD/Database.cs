@@ -44,6 +44,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId(DBObject target) { Target = target; }
         internal DBObject Target { get; }
         public bool IsNull => Target == null;
+        public bool IsErased => Target != null && Target.IsErased;
 
         public static bool operator ==(ObjectId a, ObjectId b) => a.Target == b.Target;
         public static bool operator !=(ObjectId a, ObjectId b) => a.Target != b.Target;
@@ -192,7 +193,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Transaction : IDisposable
     {
-        public DBObject GetObject(ObjectId id, OpenMode mode) => id.Target ?? throw new Exception("eNullObjectId");
+        // An erased object can't be opened.
+        public DBObject GetObject(ObjectId id, OpenMode mode) =>
+            id.IsNull ? throw new Exception("eNullObjectId") : id.IsErased ? throw new Exception("eWasErased") : id.Target;
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
         public void Commit() { }
         public void Dispose() { }

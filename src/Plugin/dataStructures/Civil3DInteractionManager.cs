@@ -260,7 +260,7 @@ namespace Plugin.dataStructures
 
         private void RemoveExistingSectionPlane()
         {            
-            if (currentSectionId.IsNull)
+            if (currentSectionId.IsNull || currentSectionId.IsErased)
             {
                 return;
             }
